@@ -1,16 +1,4 @@
 using System;
-using System.Windows.Forms;
-using Phoenix.OS.CashDesk.CashDeskSys.Domain;
-using Phoenix.OS.CashDesk.CashDeskSys.Provider;
-using Phoenix.OS.StandardDiscount;
-using Phoenix.OS.CashDesk.CashDeskSys.Remote;
-using Phoenix.OS.Common.Domain;
-using Phoenix.OS.Common.BriefcaseSvcApp;
-using Phoenix.OS.Common.Domain.Rs;
-using Phoenix.Framework.DataLoader;
-using Phoenix.CashDesk.CashDeskGlobals.Domain;
-using Phoenix.OS.CashDesk.CashDeskGlobals.MultiLang;
-using Phoenix.OS.CashDesk.Domain.OsSc.Objects;
 namespace ElvaTo {
 	public static class Consts {
 		/// <summary>
