@@ -3,48 +3,34 @@ using Xunit;
 
 namespace ElvaToTests
 {
+    /// <summary>
+    /// The module's jobs, through ElvaTo joined to the stand-in host by the example's Host, as a user's file
+    /// joins them.
+    /// </summary>
     public class ElvaToTests
     {
-        /// <summary>
-        /// Joins the module to the stand-in host: an SQLite database holding the client's CLNTACTIONS row,
-        /// registered in the service container, and a receipt with that client's card.
-        /// </summary>
-        private static (global::ElvaTo.ElvaTo module, Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt receipt) Start(int clientId, string actionsData)
+        private const string AllOn = """{ "ACTIONS_IS_ADDITIONAL": true, "ACTIONS_ROUND_IS_ADDITIONAL": true, "ACTIONS_RECEIPT_ROUND_IS_ADDITIONAL": true }""";
+        private const string LargestWins = """{ "ACTIONS_IS_ADDITIONAL": true, "ACTIONS_ROUND_IS_ADDITIONAL": false, "ACTIONS_RECEIPT_ROUND_IS_ADDITIONAL": true }""";
+
+        private static ElvaToExample.Host Start(string profile, string actions, string items, int client = 7, string coupons = "[]")
         {
-            var connectionString = "Data Source=elvato-" + Guid.NewGuid().ToString("N") + ";Mode=Memory;Cache=Shared";
-            var keeper = new Microsoft.Data.Sqlite.SqliteConnection(connectionString);
-            keeper.Open();
-            var command = keeper.CreateCommand();
-            command.CommandText = "CREATE TABLE CLNTACTIONS (CLNTID INTEGER NOT NULL, DELFLAG INTEGER NOT NULL DEFAULT 0, ACTIONSDATA BLOB); INSERT INTO CLNTACTIONS VALUES (@clientId, 0, @data)";
-            command.Parameters.AddWithValue("@clientId", clientId);
-            command.Parameters.AddWithValue("@data", System.Text.Encoding.UTF8.GetBytes(actionsData));
-            command.ExecuteNonQuery();
-            var services = new Phoenix.Globals.ServiceContainer();
-            services.Add<Phoenix.OS.BCA.BCACashDesk.Services.IDataBaseService>(new Phoenix.OS.BCA.BCACashDesk.Services.SqliteDataBaseService(connectionString));
-            var module = new global::ElvaTo.ElvaTo();
-            module.ServiceContainer = services;
-            var receipt = new Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt();
-            receipt.ReceiptDiscount = new Phoenix.OS.CashDesk.CashDeskSys.Domain.ReceiptDiscount { Client = new Phoenix.OS.CashDesk.CashDeskSys.Domain.Client { ClientId = clientId } };
-            receipt.CurrentCashProfile.Parameters[Phoenix.OS.Globals.CashDesk.CashPvg.ACTIONS_RECEIPT_ROUND_IS_ADDITIONAL_PARAMETER_NAME] = true;
-            return (module, receipt);
+            return ElvaToExample.Host.Start($$"""{ "profile": {{profile}}, "client": {{client}}, "actions": {{actions}}, "coupons": {{coupons}}, "items": {{items}} }""");
         }
 
         [Fact]
-        public void CalcDiscountGivesTheArticleOfferAndTheReceiptDiscount()
+        public void CalcDiscountGivesArticleAndGroupOffersAndTheReceiptDiscount()
         {
-            var (module, receipt) = Start(7, "{\"discount\":[{\"art\":[1],\"value\":\"20%\",\"key\":\"A1\"},{\"value\":\"10%\",\"key\":\"R1\"}]}");
-            var offered = new Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt.ReceiptItem(new Phoenix.OS.CashDesk.CashDeskSys.Domain.Article(1), new Phoenix.Globals.Units.Money(50), 2, new Phoenix.Globals.Units.Money(0), new Phoenix.Globals.Units.Money(0));
-            var other = new Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt.ReceiptItem(new Phoenix.OS.CashDesk.CashDeskSys.Domain.Article(2), new Phoenix.Globals.Units.Money(30), 1, new Phoenix.Globals.Units.Money(0), new Phoenix.Globals.Units.Money(0));
-            receipt.ReceiptItems.Add(offered);
-            receipt.ReceiptItems.Add(other);
+            var host = Start(LargestWins,
+                """{ "discount": [ { "art": [1], "value": "20%", "key": "A1" }, { "grp": [5], "value": "-3", "key": "G5" }, { "value": "10%", "key": "R1" } ] }""",
+                """[ { "article": 1, "price": 50, "count": 2 }, { "article": 2, "price": 12, "count": 1, "groups": [5] }, { "article": 3, "price": 30, "count": 1 } ]""");
+            var items = host.Receipt.ReceiptItems;
 
-            module.CalcDiscount(receipt, false);
+            host.Module.CalcDiscount(host.Receipt, false);
 
-            Assert.Equal(20m, offered.OfferSum.Value);
-            Assert.Equal(0m, offered.ReceiptDiscountSum.Value);
-            Assert.Equal("A1", offered.SalesExtData[2001]);
-            Assert.Equal(3m, other.ReceiptDiscountSum.Value);
-            Assert.Equal("R1", receipt.SalesExtData[2003]);
+            Assert.Equal(new[] { 20m, 3m, 0m }, items.ConvertAll(item => item.OfferSum.Value));
+            Assert.Equal(new[] { 0m, 0m, 3m }, items.ConvertAll(item => item.ReceiptDiscountSum.Value));
+            Assert.Equal(new[] { "A1", "G5", "" }, items.ConvertAll(item => item.SalesExtData[2001]));
+            Assert.Equal("R1", host.Receipt.SalesExtData[2003]);
         }
     }
 }
