@@ -40,13 +40,6 @@ namespace ElvaTo
                 stdDiscount.CalcBonus(receipt);
                 try
                 {
-                    // Promotion bonuses are calculated only when the ACTIONS_IS_ADDITIONAL profile
-                    // parameter is true. Otherwise only the standard bonus from the inner discount
-                    // remains.
-                    if (!receipt.CurrentCashProfile.Parameters[Phoenix.OS.Globals.CashDesk.CashPvg.ACTIONS_IS_ADDITIONAL_PARAMETER_NAME])
-                    {
-                        return;
-                    }
                     var actionsData = this.GetReceiptDiscValues(receipt);
                     if (actionsData == null)
                     {

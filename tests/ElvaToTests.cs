@@ -153,23 +153,29 @@ namespace ElvaToTests
         }
 
         [Fact]
-        public void NoPromotionBonusWithoutAClientCardOrWithoutItsParameter()
+        public void NoPromotionBonusWithoutAClientCardAndWithoutAdditionTheLargestBonusWins()
         {
-            const string actions = """{ "discount": [ { "art": [1], "value": "-5", "key": "D" } ], "bonus": [ { "art": [1], "value": "-1", "key": "B" }, { "value": "-1", "key": "RB" } ] }""";
-            const string items = """[ { "article": 1, "price": 50, "count": 1 } ]""";
+            const string actions = """{ "discount": [ { "art": [1], "value": "-5", "key": "D" } ], "bonus": [ { "art": [1], "value": "-1", "key": "B1" }, { "art": [1], "value": "-3", "key": "B3" }, { "art": [1], "value": "-2", "key": "B2" }, { "value": "-2", "key": "RB" } ] }""";
+            const string items = """[ { "article": 1, "price": 50, "count": 1 }, { "article": 2, "price": 40, "count": 1 } ]""";
             var noCard = Start(AllOn, actions, items, client: 0);
-            var noParameter = Start("""{ "ACTIONS_IS_ADDITIONAL": false, "ACTIONS_ROUND_IS_ADDITIONAL": true, "ACTIONS_RECEIPT_ROUND_IS_ADDITIONAL": true }""", actions, items);
-
-            foreach (var host in new[] { noCard, noParameter })
-            {
-                host.Module.CalcDiscount(host.Receipt, false);
-                host.Module.CalcBonus(host.Receipt);
-                var item = host.Receipt.ReceiptItems[0];
-                Assert.Equal(5m, item.OfferSum.Value);
-                Assert.Equal(0m, item.BonusSum.Value + item.ReceiptBonusSum.Value);
-            }
-            Assert.False(noCard.Receipt.ReceiptItems[0].SalesExtData.ContainsKey(2002));
+            noCard.Module.CalcDiscount(noCard.Receipt, false);
+            noCard.Module.CalcBonus(noCard.Receipt);
+            var item = noCard.Receipt.ReceiptItems[0];
+            Assert.Equal(5m, item.OfferSum.Value);
+            Assert.Equal(0m, item.BonusSum.Value + item.ReceiptBonusSum.Value);
+            Assert.False(item.SalesExtData.ContainsKey(2002));
             Assert.False(noCard.Receipt.SalesExtData.ContainsKey(2004));
+
+            var largest = Start("""{ "ACTIONS_IS_ADDITIONAL": false, "ACTIONS_ROUND_IS_ADDITIONAL": true, "ACTIONS_RECEIPT_ROUND_IS_ADDITIONAL": true }""", actions, items);
+            var bonusItems = largest.Receipt.ReceiptItems;
+            largest.Module.CalcDiscount(largest.Receipt, false);
+            largest.Module.CalcBonus(largest.Receipt);
+
+            // Item 1: the largest item bonus beats the receipt bonus. Item 2: with no item bonus, the receipt bonus stays.
+            Assert.Equal(new[] { 3m, 0m }, bonusItems.ConvertAll(bonusItem => bonusItem.BonusSum.Value));
+            Assert.Equal(new[] { 0m, 2m }, bonusItems.ConvertAll(bonusItem => bonusItem.ReceiptBonusSum.Value));
+            Assert.Equal("B3", bonusItems[0].SalesExtData[2002]);
+            Assert.Equal("RB", largest.Receipt.SalesExtData[2004]);
         }
 
         [Fact]
