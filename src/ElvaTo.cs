@@ -930,13 +930,13 @@ namespace ElvaTo
 
             // The prepared query is shared and its parameter is overwritten on each call. This
             // relies on the callers holding discountGuard.
-            this.GetActionsDataQuery.Parameters["CLNTID"].ParamValue = clntID;
+            this.GetActionsDataQuery.Parameters[Consts.ClntActions.ClntId].ParamValue = clntID;
             var dt = DataBase.GetDir(this.GetActionsDataQuery, false);
             // The column holds UTF-8 JSON bytes. A missing row, a null value or blank text leaves
             // the data null, and null is also what gets stored for the receipt.
-            if (dt.Rows.Count > 0 && !dt.Rows[0].IsNull("ACTIONSDATA"))
+            if (dt.Rows.Count > 0 && !dt.Rows[0].IsNull(Consts.ClntActions.ActionsData))
             {
-                string sData = Encoding.UTF8.GetString((byte[])dt.Rows[0]["ACTIONSDATA"]);
+                string sData = Encoding.UTF8.GetString((byte[])dt.Rows[0][Consts.ClntActions.ActionsData]);
                 if (!String.IsNullOrEmpty(sData.Trim()))
                 {
                     actionsData = Newtonsoft.Json.JsonConvert.DeserializeObject<ActionsData>(sData);
@@ -979,16 +979,16 @@ namespace ElvaTo
         private Phoenix.OS.DataProviders.PrepQuery CreateGetActionsDataQuery()
         {
             var query_prm = new Phoenix.OS.DataProviders.QueryParamCollection();
-            query_prm.Add(new Phoenix.OS.DataProviders.QueryParam("CLNTACTIONS", "CLNTID", "CLNTID", 0));
-            query_prm.Add(new Phoenix.OS.DataProviders.QueryParam("CLNTACTIONS", Phoenix.OS.Globals.SyncConst.DelFlagField, Phoenix.OS.Globals.SyncConst.DelFlagField, 0));
+            query_prm.Add(new Phoenix.OS.DataProviders.QueryParam(Consts.ClntActions.TableName, Consts.ClntActions.ClntId, Consts.ClntActions.ClntId, 0));
+            query_prm.Add(new Phoenix.OS.DataProviders.QueryParam(Consts.ClntActions.TableName, Phoenix.OS.Globals.SyncConst.DelFlagField, Phoenix.OS.Globals.SyncConst.DelFlagField, 0));
             // With the arguments filled in, this reads SELECT * FROM CLNTACTIONS WHERE CLNTID =
             // <prefix>CLNTID AND <del flag> = <prefix><del flag>. The delete-flag parameter is
             // fixed at 0.
             string sql = string.Format("SELECT * FROM {2} WHERE {3} = {0}{3} AND {1} = {0}{1} ",
                     Phoenix.OS.DataProviders.QueryParam.ParamsPref,
                     Phoenix.OS.Globals.SyncConst.DelFlagField,
-                    "CLNTACTIONS",
-                    "CLNTID");
+                    Consts.ClntActions.TableName,
+                    Consts.ClntActions.ClntId);
             return new Phoenix.OS.DataProviders.PrepQuery(sql, query_prm);
         }
         private Phoenix.OS.DataProviders.IMPDataBase DataBase
