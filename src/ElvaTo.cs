@@ -218,15 +218,15 @@ namespace ElvaTo
             }
             else
             {
-                foreach (Bonus discount in bonuses)
+                foreach (Bonus bonus in bonuses)
                 {
                     try
                     {
-                        if (!this.ContainsReceiptItem(discount.art, discount.grp, receiptItem))
+                        if (!this.ContainsReceiptItem(bonus.art, bonus.grp, receiptItem))
                         {
                             continue;
                         }
-                        Phoenix.OS.CashDesk.Discount.DiscParser.DiscValue discValue = this.GetBonusValue(discount.discValues, receipt, receiptItem, true, discount.coupon);
+                        Phoenix.OS.CashDesk.Discount.DiscParser.DiscValue discValue = this.GetBonusValue(bonus.discValues, receipt, receiptItem, true, bonus.coupon);
                         if (discValue == null)
                         {
                             continue;
@@ -317,15 +317,15 @@ namespace ElvaTo
                                 // The key is appended only when it is non-blank and not already in
                                 // the comma list. For example, "A,B" plus "A" stays "A,B", and
                                 // "A,B" plus "C" becomes "A,B,C".
-                                if (!string.IsNullOrWhiteSpace(discount.key) && (string.IsNullOrEmpty(bonusKeys) || Array.IndexOf(bonusKeys.Split(','), discount.key) < 0))
+                                if (!string.IsNullOrWhiteSpace(bonus.key) && (string.IsNullOrEmpty(bonusKeys) || Array.IndexOf(bonusKeys.Split(','), bonus.key) < 0))
                                 {
                                     if (bonusKeys.Length > 0)
                                         bonusKeys += ",";
-                                    bonusKeys += discount.key;
+                                    bonusKeys += bonus.key;
                                 }
                             }
                             else
-                                bonusKeys = string.IsNullOrWhiteSpace(discount.key) ? string.Empty : discount.key;
+                                bonusKeys = string.IsNullOrWhiteSpace(bonus.key) ? string.Empty : bonus.key;
                         }
                     }
                     catch (Phoenix.OS.CashDesk.Globals.Exceptions.MPDomainException e)
@@ -482,7 +482,7 @@ namespace ElvaTo
         /// Works out one item's share of receipt-wide discounts from the promotions that name no
         /// article and no group. Keys accumulate on the receipt across items.
         /// </summary>
-        private void CalcReceiptDiscount(Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt receipt, Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt.ReceiptItem receiptItem, Discount[] discount)
+        private void CalcReceiptDiscount(Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt receipt, Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt.ReceiptItem receiptItem, Discount[] discounts)
         {
             var isAdditional = receipt.CurrentCashProfile.Parameters[Phoenix.OS.Globals.CashDesk.CashPvg.ACTIONS_ROUND_IS_ADDITIONAL_PARAMETER_NAME];
             var discountKeys = string.Empty;
@@ -496,7 +496,7 @@ namespace ElvaTo
 
             var recptDiscountSum = receiptItem.ReceiptDiscountSum;
             receiptItem.ReceiptDiscountSum = new Phoenix.Globals.Units.Money(0);
-            foreach (var disc in discount)
+            foreach (var disc in discounts)
             {
                 try
                 {
@@ -541,10 +541,10 @@ namespace ElvaTo
                             }
                         case Phoenix.OS.CashDesk.Discount.DiscParser.DiscValueType.PriceLevelAsSum:
                             {
-                                Phoenix.OS.CashDesk.Discount.DiscParser.DiscValue discAutoCalc;
+                                Phoenix.OS.CashDesk.Discount.DiscParser.DiscValue discountValue;
                                 Phoenix.OS.CashDesk.CashDeskSys.Domain.Article.Package.PriceLevel priceLevel;
-                                if (this.GetPrcLevelAsSumData(receiptItem, discValue.PrcLevel, out discAutoCalc, out priceLevel))
-                                    newDiscount = this.RoundSum(receiptItem, receiptItem.Cost - this.GetNewPrice(discAutoCalc, receiptItem, priceLevel.MinPrice) * receiptItem.Count, priceLevel.MinPrice);
+                                if (this.GetPrcLevelAsSumData(receiptItem, discValue.PrcLevel, out discountValue, out priceLevel))
+                                    newDiscount = this.RoundSum(receiptItem, receiptItem.Cost - this.GetNewPrice(discountValue, receiptItem, priceLevel.MinPrice) * receiptItem.Count, priceLevel.MinPrice);
                                 // The price level is reset first and then set as a sum-type level,
                                 // so the discount is taken from the level's price while the item
                                 // keeps its own price.
@@ -610,7 +610,7 @@ namespace ElvaTo
         /// Sets the item-level offer from the promotions that match the item's article or group.
         /// The outcome is recorded as the item's offer keys.
         /// </summary>
-        private void CalcOffer(Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt receipt, Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt.ReceiptItem receiptItem, Discount[] discount)
+        private void CalcOffer(Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt receipt, Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt.ReceiptItem receiptItem, Discount[] discounts)
         {
             var isAdditional = receipt.CurrentCashProfile.Parameters[Phoenix.OS.Globals.CashDesk.CashPvg.ACTIONS_ROUND_IS_ADDITIONAL_PARAMETER_NAME];
             var discountKeys = string.Empty;
@@ -618,7 +618,7 @@ namespace ElvaTo
             if (receiptItem.ReceiptItemEnvironment.ContainsKey(Phoenix.OS.CashDesk.Discount.ReceiptEnvironments.AutoOfferDiscountSum))
                 receiptItem.ReceiptItemEnvironment.Remove(Phoenix.OS.CashDesk.Discount.ReceiptEnvironments.AutoOfferDiscountSum);
 
-            foreach (Discount disc in discount)
+            foreach (Discount disc in discounts)
             {
                 try
                 {
@@ -690,17 +690,17 @@ namespace ElvaTo
                             }
                         case Phoenix.OS.CashDesk.Discount.DiscParser.DiscValueType.PriceLevelAsSum:
                             {
-                                Phoenix.OS.CashDesk.Discount.DiscParser.DiscValue discAutoCalc;
+                                Phoenix.OS.CashDesk.Discount.DiscParser.DiscValue discountValue;
                                 Phoenix.OS.CashDesk.CashDeskSys.Domain.Article.Package.PriceLevel priceLevel;
-                                if (this.GetPrcLevelAsSumData(receiptItem, discValue.PrcLevel, out discAutoCalc, out priceLevel))
+                                if (this.GetPrcLevelAsSumData(receiptItem, discValue.PrcLevel, out discountValue, out priceLevel))
                                 {
                                     if (discValue.IsArticleSet)
                                     {
-                                        successful = this.SetOfferSum(receiptItem, isAdditional, discValue.ArticleSetQuantity, (receiptItem.Price - this.GetNewPrice(discAutoCalc, receiptItem, priceLevel.MinPrice)) * discValue.ArticleSetQuantity);
+                                        successful = this.SetOfferSum(receiptItem, isAdditional, discValue.ArticleSetQuantity, (receiptItem.Price - this.GetNewPrice(discountValue, receiptItem, priceLevel.MinPrice)) * discValue.ArticleSetQuantity);
                                     }
                                     else
                                     {
-                                        successful = this.SetOfferSum(receiptItem, isAdditional, null, receiptItem.Cost - this.GetNewPrice(discAutoCalc, receiptItem, priceLevel.MinPrice) * receiptItem.Count);
+                                        successful = this.SetOfferSum(receiptItem, isAdditional, null, receiptItem.Cost - this.GetNewPrice(discountValue, receiptItem, priceLevel.MinPrice) * receiptItem.Count);
                                     }
                                     // The sum-type level is set only after the offer is computed
                                     // from it, and only when its data was found.
@@ -844,9 +844,9 @@ namespace ElvaTo
         {
             return (disc.art == null || disc.art.Length == 0) && (disc.grp == null || disc.grp.Length == 0);
         }
-        private bool IsReceiptBonus(Bonus disc)
+        private bool IsReceiptBonus(Bonus bonus)
         {
-            return (disc.art == null || disc.art.Length == 0) && (disc.grp == null || disc.grp.Length == 0);
+            return (bonus.art == null || bonus.art.Length == 0) && (bonus.grp == null || bonus.grp.Length == 0);
         }
         /// <summary>
         /// Matches on article id first. Groups are checked only when the article does not match,
