@@ -241,11 +241,10 @@ namespace ElvaTo
                                 }
                             case Phoenix.OS.CashDesk.Discount.DiscParser.DiscValueType.Price:
                                 {
-                                    var itemCount = receiptItem.Count;
                                     // This is the discount per unit, guarded against a zero count.
                                     // For example, a total discount of 30 on 3 units gives 10 per
                                     // unit, which is passed when the new price is worked out.
-                                    var itemDiscSum = itemCount == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
+                                    var itemDiscSum = receiptItem.Count == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
                                     if (discValue.IsArticleSet)
                                     {
                                         // An article-set bonus covers only the set quantity. For
@@ -262,8 +261,7 @@ namespace ElvaTo
                                 }
                             case Phoenix.OS.CashDesk.Discount.DiscParser.DiscValueType.Percent:
                                 {
-                                    var itemCount = receiptItem.Count;
-                                    var itemDiscSum = itemCount == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
+                                    var itemDiscSum = receiptItem.Count == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
                                     if (discValue.IsArticleSet)
                                     {
                                         successful = this.SetBonusSum(receiptItem, isAdditional, discValue.ArticleSetQuantity, (receiptItem.Price - this.GetNewPrice(discValue, receiptItem, itemDiscSum, receiptItem.ExtMinPrice)) * discValue.ArticleSetQuantity);
@@ -295,8 +293,7 @@ namespace ElvaTo
                                         // The extended minimum price of the price level is used
                                         // when it is set, and its plain minimum price otherwise.
                                         var priceLevelMinPrice = priceLevel.ExtMinPrice ?? priceLevel.MinPrice;
-                                        var itemCount = receiptItem.Count;
-                                        var itemDiscSum = itemCount == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
+                                        var itemDiscSum = receiptItem.Count == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
                                         if (discValue.IsArticleSet)
                                         {
                                             successful = this.SetBonusSum(receiptItem, isAdditional, discValue.ArticleSetQuantity, (receiptItem.Price - this.GetNewPrice(discountValue, receiptItem, itemDiscSum, priceLevelMinPrice)) * discValue.ArticleSetQuantity);
@@ -385,15 +382,13 @@ namespace ElvaTo
                                 }
                             case Phoenix.OS.CashDesk.Discount.DiscParser.DiscValueType.Price:
                                 {
-                                    var itemCount = receiptItem.Count;
-                                    var itemDiscSum = itemCount == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
+                                    var itemDiscSum = receiptItem.Count == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
                                     newBonus = receiptItem.Cost - this.GetNewPrice(discValue, receiptItem, itemDiscSum, receiptItem.ExtMinPrice) * receiptItem.Count;
                                     break;
                                 }
                             case Phoenix.OS.CashDesk.Discount.DiscParser.DiscValueType.Percent:
                                 {
-                                    var itemCount = receiptItem.Count;
-                                    var itemDiscSum = itemCount == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
+                                    var itemDiscSum = receiptItem.Count == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
                                     newBonus = receiptItem.Cost - this.GetNewPrice(discValue, receiptItem, itemDiscSum, receiptItem.ExtMinPrice) * receiptItem.Count;
                                     break;
                                 }
@@ -409,8 +404,7 @@ namespace ElvaTo
                                     if (this.GetPrcLevelAsSumData(receiptItem, discValue.PrcLevel, out discountValue, out priceLevel))
                                     {
                                         var priceLevelMinPrice = priceLevel.ExtMinPrice ?? priceLevel.MinPrice;
-                                        var itemCount = receiptItem.Count;
-                                        var itemDiscSum = itemCount == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
+                                        var itemDiscSum = receiptItem.Count == 0 ? new Phoenix.Globals.Units.Money(0) : receiptItem.TotalDiscountSum / receiptItem.Count;
                                         newBonus = receiptItem.Cost - this.GetNewPrice(discountValue, receiptItem, itemDiscSum, priceLevelMinPrice) * receiptItem.Count;
                                     }
                                     break;
