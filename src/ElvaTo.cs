@@ -26,9 +26,9 @@ namespace ElvaTo
                 // The loop walks a copy because entries are removed from the dictionary inside it,
                 // and removing from a dictionary while enumerating it directly would throw. A
                 // coupon whose cancellation fails stays in the dictionary.
-                foreach (var s in actCoupons.ToArray())
-                    if (this.CancelCoupon(receipt, s.Key, s.Value))
-                        actCoupons.Remove(s.Key);
+                foreach (var acceptedCoupon in actCoupons.ToArray())
+                    if (this.CancelCoupon(receipt, acceptedCoupon.Key, acceptedCoupon.Value))
+                        actCoupons.Remove(acceptedCoupon.Key);
             }
         }
         public override void CalcBonus(Phoenix.OS.CashDesk.CashDeskSys.Domain.Receipt receipt)
